@@ -104,6 +104,15 @@ namespace JalraRio
                     }
                 }
             }
+            // 键盘/键鼠：每个新按下且有键帽的键播其对应键位的音
+            else if (soundOn && skin != null && renderer != null && total > 0)
+                foreach (ushort k in newDown)
+                {
+                    int capi = renderer.CapIndexOf(k);
+                    if (capi < 0) continue;
+                    string wav = packDir != null ? SoundHub.PackSound(packDir, capi % total) : skin.FindSound(dir, capi % total);
+                    if (wav != null) sound.Play(wav);
+                }
             // 点击 → PlayMouse（鼠标独立开关）：鼠标音效包存在则用它，否则随机取键盘音
             if (AppEntry.Cfg.GetNext<bool>("mouse_sound", true))
             {

@@ -51,6 +51,10 @@ namespace JalraRio
             [PreserveSig] int Compare(IShellItemRCW psi, uint hint, out int piOrder);
         }
 
+        // Windows 文件打开对话框的 COM 类（CLSID_FileOpenDialog）
+        [ComImport, Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7"), ClassInterface(ClassInterfaceType.None)]
+        private class FileOpenDialogRCW { }
+
         [Flags]
         private enum FOS : uint
         {

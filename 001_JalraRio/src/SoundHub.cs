@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+namespace JalraRio
+{
+    /// <summary>
+    /// 音效：WPF MediaPlayer 异步播放（wav/mp3/flac/ogg，格式由系统解码器支持），可叠放。
+    /// 按键/鼠标音受总开关与音量控制；弹幕音效用弹幕音量；试听不看开关。
+    /// 音效包 = 一个装音频文件的文件夹（sounds/&lt;包&gt;、sounds/mouse/&lt;包&gt;）。
+    /// </summary>
+    public class SoundHub
+    {
+        static readonly string[] Exts = { ".wav", ".mp3", ".flac", ".ogg" };
+        const int MaxVoices = 16;   // 同时发声上限，超出时最早的先停
+
+        bool enable = true;
+        int volume = 60, dmVolume = 80;
+        string skinKey = "";
+        readonly Dispatcher disp = Dispatcher.CurrentDispatcher;
+        readonly List<MediaPlayer> voices = new List<MediaPlayer>();
+
+        public void Configure(bool enable, int volume) { this.enable = enable; this.volume = Clamp(volume); }
+        public void SetDmVolume(int v) { dmVolume = Clamp(v); }
+        public void SetSkinKey(string skinName) { skinKey = skinName ?? ""; }
+
+        // 换皮肤前停掉所有正在播的声音
+        public void Reset()
+        {
+            disp.BeginInvoke(new Action(() =>
+            {
+                foreach (MediaPlayer p in voices) { try { p.Stop(); p.Close(); } catch (Exception) { } }
+                voices.Clear();
+            }));
+        }
+
+        public void Play(string file) { if (enable) PlayAt(file, volume); }
+        public void PlayMouse(string file) { if (enable) PlayAt(file, volume); }
+        public void PlayDm(string file) { PlayAt(file, dmVolume); }
+        public void PlayPreview(string file) { PlayAt(file, volume); }
+
+        void PlayAt(string file, int vol)
+        {
+            if (string.IsNullOrEmpty(file) || !File.Exists(file) || vol <= 0) return;
+            disp.BeginInvoke(new Action(() =>
+            {
+                try
+                {
+                    MediaPlayer p = new MediaPlayer();
+                    p.Volume = vol / 100.0;
+                    p.MediaEnded += (s, e) => Drop(p);
+                    p.MediaFailed += (s, e) => { Log.W("音效播放失败 " + file + ": " + e.ErrorException.Message); Drop(p); };
+                    if (voices.Count >= MaxVoices) Drop(voices[0]);
+                    voices.Add(p);
+                    p.Open(new Uri(Path.GetFullPath(file)));
+                    p.Play();
+                }
+                catch (Exception e) { Log.W("音效播放失败 " + file + ": " + e.Message); }
+            }));
+        }
+
+        void Drop(MediaPlayer p)
+        {
+            voices.Remove(p);
+            try { p.Close(); } catch (Exception) { }
+        }
+
+        static int Clamp(int v) { return Math.Max(0, Math.Min(100, v)); }
+
+        static List<string> PackFiles(string dir)
+        {
+            List<string> rs = new List<string>();
+            if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return rs;
+            foreach (string f in Directory.GetFiles(dir))
+                if (Array.IndexOf(Exts, Path.GetExtension(f).ToLowerInvariant()) >= 0) rs.Add(f);
+            rs.Sort(StringComparer.OrdinalIgnoreCase);
+            return rs;
+        }
+
+        public static int PackCount(string dir) { return PackFiles(dir).Count; }
+
+        // 第 i 个音频（文件名排序）；越界为 null
+        public static string PackSound(string dir, int i)
+        {
+            List<string> fs = PackFiles(dir);
+            return i >= 0 && i < fs.Count ? fs[i] : null;
+        }
+    }
+}
