@@ -19,8 +19,9 @@ namespace JalraRio
         bool enable = true;
         int volume = 60, dmVolume = 80;
         string skinKey = "";
-        readonly Dispatcher disp = Dispatcher.CurrentDispatcher;
-        readonly List<MediaPlayer> voices = new List<MediaPlayer>();
+        // 播放器都在创建本对象的（UI）线程上建与放
+        class Mixer { public readonly Dispatcher disp = Dispatcher.CurrentDispatcher; public readonly List<MediaPlayer> voices = new List<MediaPlayer>(); }
+        readonly Mixer mix = new Mixer();
 
         public void Configure(bool enable, int volume) { this.enable = enable; this.volume = Clamp(volume); }
         public void SetDmVolume(int v) { dmVolume = Clamp(v); }
@@ -29,10 +30,10 @@ namespace JalraRio
         // 换皮肤前停掉所有正在播的声音
         public void Reset()
         {
-            disp.BeginInvoke(new Action(() =>
+            mix.disp.BeginInvoke(new Action(() =>
             {
-                foreach (MediaPlayer p in voices) { try { p.Stop(); p.Close(); } catch (Exception) { } }
-                voices.Clear();
+                foreach (MediaPlayer p in mix.voices) { try { p.Stop(); p.Close(); } catch (Exception) { } }
+                mix.voices.Clear();
             }));
         }
 
@@ -44,7 +45,7 @@ namespace JalraRio
         void PlayAt(string file, int vol)
         {
             if (string.IsNullOrEmpty(file) || !File.Exists(file) || vol <= 0) return;
-            disp.BeginInvoke(new Action(() =>
+            mix.disp.BeginInvoke(new Action(() =>
             {
                 try
                 {
@@ -52,8 +53,8 @@ namespace JalraRio
                     p.Volume = vol / 100.0;
                     p.MediaEnded += (s, e) => Drop(p);
                     p.MediaFailed += (s, e) => { Log.W("音效播放失败 " + file + ": " + e.ErrorException.Message); Drop(p); };
-                    if (voices.Count >= MaxVoices) Drop(voices[0]);
-                    voices.Add(p);
+                    if (mix.voices.Count >= MaxVoices) Drop(mix.voices[0]);
+                    mix.voices.Add(p);
                     p.Open(new Uri(Path.GetFullPath(file)));
                     p.Play();
                 }
@@ -63,7 +64,7 @@ namespace JalraRio
 
         void Drop(MediaPlayer p)
         {
-            voices.Remove(p);
+            mix.voices.Remove(p);
             try { p.Close(); } catch (Exception) { }
         }
 
