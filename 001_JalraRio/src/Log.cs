@@ -15,9 +15,8 @@ namespace JalraRio
         {
             try
             {
-                string dir = AppEntry.BaseDir ?? AppDomain.CurrentDomain.BaseDirectory;
                 lock (gate)
-                    File.AppendAllText(Path.Combine(dir, "log.txt"),
+                    File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.txt"),
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + msg + "\r\n", Encoding.UTF8);
             }
             catch (Exception) { }
