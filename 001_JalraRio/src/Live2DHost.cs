@@ -9,7 +9,9 @@ using Microsoft.Web.WebView2.Wpf;
 namespace JalraRio
 {
     /// <summary>
-    /// Live2D 桌宠层：透明背景的 WebView2（独立资料夹 wv2data_pet）显示 web/index.html；
+    /// Live2D 桌宠层：透明背景的 WebView2（独立资料夹 wv2data_pet）显示 web/index.html。
+    /// 桌宠窗口 AllowsTransparency，且这一层夹在两层 WPF 画布之间，HwndHost 版的 WebView2 在这种窗口里不显示、
+    /// 也压不住上层，所以用合成版 WebView2CompositionControl；
     /// skins 文件夹映射到虚拟主机 zhuobassets，web 文件夹映射到 zhuobaweb。
     /// 页面就绪前的调用先排队，就绪后按序发出；页面发来的 "win:" 消息交给 OnWinCommand。
     /// </summary>
@@ -18,7 +20,7 @@ namespace JalraRio
         public event Action<string> OnWinCommand;
 
         readonly string webDir, skinsDir;
-        WebView2 wv;
+        WebView2CompositionControl wv;
         bool ready;
         bool visible = true;
         // 未就绪时的待发消息：(类别, JSON)；state/overlay/model/diy/pet 只留最新一条，cmd 全部保留
@@ -35,7 +37,7 @@ namespace JalraRio
 
         public UIElement CreateControl()
         {
-            wv = new WebView2();
+            wv = new WebView2CompositionControl();
             wv.DefaultBackgroundColor = System.Drawing.Color.Transparent;
             return wv;
         }
