@@ -70,13 +70,21 @@ namespace JalraRio
 
         static int Clamp(int v) { return Math.Max(0, Math.Min(100, v)); }
 
+        // 每帧都会查包内音频数：按文件夹修改时间缓存清单，文件增删后自动重读
+        static readonly Dictionary<string, KeyValuePair<DateTime, List<string>>> packs = new Dictionary<string, KeyValuePair<DateTime, List<string>>>();
+
         static List<string> PackFiles(string dir)
         {
+            if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return new List<string>();
+            DateTime t = Directory.GetLastWriteTimeUtc(dir);
+            KeyValuePair<DateTime, List<string>> hit;
+            lock (packs)
+                if (packs.TryGetValue(dir, out hit) && hit.Key == t) return hit.Value;
             List<string> rs = new List<string>();
-            if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return rs;
             foreach (string f in Directory.GetFiles(dir))
                 if (Array.IndexOf(Exts, Path.GetExtension(f).ToLowerInvariant()) >= 0) rs.Add(f);
             rs.Sort(StringComparer.OrdinalIgnoreCase);
+            lock (packs) packs[dir] = new KeyValuePair<DateTime, List<string>>(t, rs);
             return rs;
         }
 
