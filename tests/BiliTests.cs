@@ -24,11 +24,13 @@ namespace JalraRio.Tests
             {
                 stub.Rooms["123"] = 9001;
                 stub.Start();
-                var c = new BiliDanmaku { ApiBase = stub.BaseUrl, WsScheme = "ws" };
+                var c = new BiliDanmaku { ApiBase = stub.BaseUrl, WebApiBase = stub.BaseUrl, WsScheme = "ws" };
                 var seen = new Seen(); seen.Hook(c);
                 c.Configure(true, "123", "DedeUserID=42; SESSDATA=x");
                 Assert.True(TestUtil.WaitFor(() => c.Status == "已连接" && stub.Ws.AuthedCount == 1), c.LastError);
-                Assert.Equal("DedeUserID=42; SESSDATA=x", stub.LastCookie);
+                // Cookie 里没有 buvid3：从 finger/spi 取来放在前面
+                Assert.StartsWith("buvid3=", stub.LastCookie);
+                Assert.EndsWith("; DedeUserID=42; SESSDATA=x", stub.LastCookie);
                 stub.SendDanmaku("你好主播", "观众甲");
                 stub.SendGift("小心心", "观众乙", 3);
                 Assert.True(TestUtil.WaitFor(() => seen.Count == 2));
@@ -46,12 +48,31 @@ namespace JalraRio.Tests
         }
 
         [Fact]
+        public void ASlowOldConnectionDoesNotOverwriteTheNewStatus()
+        {
+            using (var stub = new BiliLiveStub())
+            {
+                stub.Rooms["1"] = 9001; stub.Rooms["2"] = 9002; stub.SlowRoom = "1";
+                stub.Start();
+                var c = new BiliDanmaku { ApiBase = stub.BaseUrl, WebApiBase = stub.BaseUrl, WsScheme = "ws" };
+                c.Configure(true, "1", "buvid3=MINE; DedeUserID=42");     // room_init 拖 4 秒
+                System.Threading.Thread.Sleep(300);
+                c.Configure(true, "2", "buvid3=MINE; DedeUserID=42");     // Apply 只等旧连接 3 秒
+                Assert.True(TestUtil.WaitFor(() => c.Status == "已连接"), c.LastError);
+                Assert.Equal("buvid3=MINE; DedeUserID=42", stub.LastCookie);
+                System.Threading.Thread.Sleep(2500);                      // 旧连接此时才结束
+                Assert.Equal("已连接", c.Status);
+                c.Configure(false, "", "");
+            }
+        }
+
+        [Fact]
         public void UnknownRoomEndsInLastErrorAndErrorStatus()
         {
             using (var stub = new BiliLiveStub())
             {
                 stub.Start();
-                var c = new BiliDanmaku { ApiBase = stub.BaseUrl, WsScheme = "ws" };
+                var c = new BiliDanmaku { ApiBase = stub.BaseUrl, WebApiBase = stub.BaseUrl, WsScheme = "ws" };
                 c.Configure(true, "404", "");
                 Assert.True(TestUtil.WaitFor(() => c.LastError.Contains("60004")));
                 Assert.Contains("直播间不存在", c.LastError);

@@ -20,7 +20,7 @@ namespace JalraRio.Tests
             receiver.OnRemoteState = st => { got = st; Interlocked.Increment(ref count); };
             receiver.Configure(true, false, "127.0.0.1", 0, port, null);
             Assert.True(receiver.IsReceiverActive);
-            sender.Configure(true, true, "127.0.0.1", port, 0, input);
+            sender.Configure(true, true, "127.255.255.255", port, 0, input);   // 本机回环的广播地址
             Assert.False(sender.IsReceiverActive);
             Assert.True(TestUtil.WaitFor(() => got != null, 3000));
             Assert.True(got.keysDown.SetEquals(new ushort[] { 65, 17 }));

@@ -44,6 +44,20 @@ namespace JalraRio.Tests
         }
 
         [Fact]
+        public void TickCountWrapDropsTheWindowAndBreaksTheCombo()
+        {
+            var h = new StatsHub();
+            double before = int.MaxValue - 500, after = int.MinValue + 100;   // TickCount 由正跳成负
+            for (int i = 0; i < 5; i++) h.CountKey(65, before + i * 100);
+            h.CountKey(66, after);
+            h.Tick(after);
+            Assert.Equal(1, h.ComboNow());
+            var s = Snap(h, after + 100);
+            Assert.Equal(1, s["window"]);
+            Assert.Equal(5, Part(s, "today")["peak"]);
+        }
+
+        [Fact]
         public void PeakFiresOncePerNewBestAboveTheFloor()
         {
             var h = new StatsHub();

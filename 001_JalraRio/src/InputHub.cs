@@ -1,12 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Threading;
 
 namespace JalraRio
 {
     /// <summary>
     /// 本机输入：全局低级键鼠钩子（WH_KEYBOARD_LL / WH_MOUSE_LL）维护 State 的按键与鼠标键，
     /// 每次变化触发 InputChanged；每帧 PollKeyboardMouse 取光标位置，PollGamepad 读 XInput。
-    /// 钩子回调运行在调用 Start 的线程（需有消息循环，即 UI 线程）。
+    /// 钩子装在 InputHub 自己的后台线程上（Dispatcher 消息循环），回调与 InputChanged 都在该线程，
+    /// UI 线程忙时也不会拖到系统的钩子超时；按键集合每次变化换成新集合，每帧读它的线程不会撞上改写。
     /// </summary>
     public class InputHub
     {
@@ -19,6 +23,7 @@ namespace JalraRio
         public bool LocalInput { get; set; } = true;
 
         IntPtr kbHook = IntPtr.Zero, msHook = IntPtr.Zero;
+        Dispatcher hookLoop;
         // 委托必须一直被引用，钩子存在期间不能被 GC 回收
         Native.HookProc kbProc, msProc;
         double deadzone = 0.2;
@@ -32,19 +37,31 @@ namespace JalraRio
 
         public void Start()
         {
-            if (kbHook != IntPtr.Zero) return;
-            IntPtr mod = Marshal.GetHINSTANCE(typeof(InputHub).Module);
-            kbProc = KeyboardProc; msProc = MouseProc;
-            kbHook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, kbProc, mod, 0);
-            msHook = Native.SetWindowsHookEx(Native.WH_MOUSE_LL, msProc, mod, 0);
-            if (kbHook == IntPtr.Zero || msHook == IntPtr.Zero) Log.W("全局钩子安装失败: " + Marshal.GetLastWin32Error());
+            if (hookLoop != null) return;
+            var ready = new ManualResetEvent(false);
+            var t = new Thread(() =>
+            {
+                hookLoop = Dispatcher.CurrentDispatcher;
+                IntPtr mod = Marshal.GetHINSTANCE(typeof(InputHub).Module);
+                kbProc = KeyboardProc; msProc = MouseProc;
+                kbHook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, kbProc, mod, 0);
+                msHook = Native.SetWindowsHookEx(Native.WH_MOUSE_LL, msProc, mod, 0);
+                if (kbHook == IntPtr.Zero || msHook == IntPtr.Zero) Log.W("全局钩子安装失败: " + Marshal.GetLastWin32Error());
+                ready.Set();
+                Dispatcher.Run();
+                if (kbHook != IntPtr.Zero) Native.UnhookWindowsHookEx(kbHook);
+                if (msHook != IntPtr.Zero) Native.UnhookWindowsHookEx(msHook);
+                kbHook = msHook = IntPtr.Zero;
+            }) { IsBackground = true, Name = "InputHook" };
+            t.Start();
+            ready.WaitOne();
         }
 
+        // 结束钩子线程的消息循环，线程退出前卸钩子
         public void Stop()
         {
-            if (kbHook != IntPtr.Zero) Native.UnhookWindowsHookEx(kbHook);
-            if (msHook != IntPtr.Zero) Native.UnhookWindowsHookEx(msHook);
-            kbHook = msHook = IntPtr.Zero;
+            Dispatcher d = hookLoop; hookLoop = null;
+            if (d != null) d.InvokeShutdown();
         }
 
         // 左右 Shift/Ctrl/Alt 统一成通用键码（配置里用 16/17/18）
@@ -62,10 +79,11 @@ namespace JalraRio
             {
                 int msg = (int)wParam;
                 ushort vk = Generic(Marshal.ReadInt32(lParam));   // KBDLLHOOKSTRUCT.vkCode
+                var keys = new HashSet<ushort>(State.keysDown);
                 bool changed = false;
-                if (msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN) changed = State.keysDown.Add(vk);
-                else if (msg == WM_KEYUP || msg == WM_SYSKEYUP) changed = State.keysDown.Remove(vk);
-                if (changed) Raise();
+                if (msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN) changed = keys.Add(vk);
+                else if (msg == WM_KEYUP || msg == WM_SYSKEYUP) changed = keys.Remove(vk);
+                if (changed) { State.keysDown = keys; Raise(); }
             }
             return Native.CallNextHookEx(kbHook, code, wParam, lParam);
         }
@@ -101,11 +119,33 @@ namespace JalraRio
         {
             Native.POINT p;
             if (Native.GetCursorPos(out p)) { State.mouseX = p.X; State.mouseY = p.Y; }
+            // 安全桌面（Ctrl+Alt+Del、Win+L、UAC）上的松开不经过钩子：到钩子线程上（钩子回调之间，
+            // 系统键状态已更新）把系统已不报按下的键与鼠标键放掉
+            Dispatcher d = hookLoop;
+            if (d != null && (State.keysDown.Count > 0 || State.mouseLeft || State.mouseRight || State.mouseSide))
+                d.BeginInvoke(new Action(DropReleased));
+        }
+
+        static bool Down(int vk) { return (Native.GetAsyncKeyState(vk) & 0x8000) != 0; }
+
+        void DropReleased()
+        {
+            // 通用码 16/17/18 查的正是左右任一 Shift/Ctrl/Alt
+            var keys = new HashSet<ushort>(State.keysDown);
+            bool changed = keys.RemoveWhere(k => !Down(k)) > 0;
+            if (changed) State.keysDown = keys;
+            // 系统键状态是物理键，左右互换时钩子报的是逻辑键：两键都松开才放掉左右键
+            bool lr = Down(0x01) || Down(0x02);
+            if (State.mouseLeft && !lr) { State.mouseLeft = false; changed = true; }
+            if (State.mouseRight && !lr) { State.mouseRight = false; changed = true; }
+            if (State.mouseSide && !Down(0x05) && !Down(0x06)) { State.mouseSide = false; changed = true; }
+            if (changed) Raise();
         }
 
         public void PollGamepad()
         {
-            if (xinputMissing || Environment.TickCount - padRetryAt < 0) return;
+            // padRetryAt 为 0 表示没有待等的重试（TickCount 约 24.9 天后为负，不能只比大小）
+            if (xinputMissing || (padRetryAt != 0 && Environment.TickCount - padRetryAt < 0)) return;
             Native.XINPUT_STATE xs = new Native.XINPUT_STATE();
             int r;
             try { r = Native.XInputGetState(padIndex, ref xs); }
@@ -118,6 +158,7 @@ namespace JalraRio
                 padRetryAt = Environment.TickCount + 1000;
                 return;
             }
+            padRetryAt = 0;
             State.gamepadOn = true;
             State.gamepadButtons = xs.wButtons;
             ApplyDeadzone(xs.sThumbLX, xs.sThumbLY, deadzone, out State.stickLX, out State.stickLY);

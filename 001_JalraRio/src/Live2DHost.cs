@@ -23,6 +23,7 @@ namespace JalraRio
         WebView2CompositionControl wv;
         bool ready;
         bool visible = true;
+        int loads;   // 每次 LoadModel 换一个 ?mv=，页面才会重载同一模型
         // 未就绪时的待发消息：(类别, JSON)；state/overlay/model/diy/pet 只留最新一条，cmd 全部保留
         readonly List<KeyValuePair<string, string>> pending = new List<KeyValuePair<string, string>>();
         static readonly JavaScriptSerializer ser = new JavaScriptSerializer();
@@ -33,7 +34,7 @@ namespace JalraRio
             this.skinsDir = skinsDir;
         }
 
-        public bool VisibleNow { get { return visible; } }
+        public bool VisibleNow { get { return visible && wv != null && wv.IsVisible; } }
 
         public UIElement CreateControl()
         {
@@ -105,7 +106,7 @@ namespace JalraRio
             var m = new Dictionary<string, object>();
             string url = "https://zhuobassets/";
             foreach (string seg in (skinRelDir + "/cat_model").Split('/')) url += Uri.EscapeDataString(seg) + "/";
-            m["url"] = url + Uri.EscapeDataString(modelJson ?? "");
+            m["url"] = url + Uri.EscapeDataString(modelJson ?? "") + "?mv=" + (++loads);
             m["flip"] = flip ? 1 : 0; m["correct"] = correct; m["ox"] = ox; m["oy"] = oy;
             Send("model", ser.Serialize(m));
         }

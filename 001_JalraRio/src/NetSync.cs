@@ -35,6 +35,7 @@ namespace JalraRio
                 if (isSender)
                 {
                     udp = new UdpClient();
+                    udp.EnableBroadcast = true;   // send_ip 可以是广播地址（如 192.168.0.255）
                     udp.Connect(sendIp, sendPort);
                     worker = new Thread(() => SendLoop(input)) { IsBackground = true, Name = "NetSync-send" };
                 }

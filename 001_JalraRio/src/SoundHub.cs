@@ -8,7 +8,7 @@ namespace JalraRio
 {
     /// <summary>
     /// 音效：WPF MediaPlayer 异步播放（wav/mp3/flac/ogg，格式由系统解码器支持），可叠放。
-    /// 按键/鼠标音受总开关与音量控制；弹幕音效用弹幕音量；试听不看开关。
+    /// 按键音受按键音开关控制，鼠标音由调用方按自己的开关决定，两者同用音量；弹幕音效用弹幕音量；试听不看开关。
     /// 音效包 = 一个装音频文件的文件夹（sounds/&lt;包&gt;、sounds/mouse/&lt;包&gt;）。
     /// </summary>
     public class SoundHub
@@ -38,7 +38,7 @@ namespace JalraRio
         }
 
         public void Play(string file) { if (enable) PlayAt(file, volume); }
-        public void PlayMouse(string file) { if (enable) PlayAt(file, volume); }
+        public void PlayMouse(string file) { PlayAt(file, volume); }
         public void PlayDm(string file) { PlayAt(file, dmVolume); }
         public void PlayPreview(string file) { PlayAt(file, volume); }
 

@@ -84,7 +84,14 @@ namespace JalraRio
             if (n > 0 && OnPeak != null) OnPeak(n, n / (PeakWindowMs / 1000), t);
         }
 
-        void Trim(double nowMs) { while (window.Count > 0 && nowMs - window.Peek() > PeakWindowMs) window.Dequeue(); }
+        // TickCount 约 24.9 天后由正跳成负：时间倒退超过一个窗口即为回绕，窗口作废、连击中断
+        void Trim(double nowMs)
+        {
+            if (window.Count > 0 && window.Peek() - nowMs > PeakWindowMs) window.Clear();
+            while (window.Count > 0 && nowMs - window.Peek() > PeakWindowMs) window.Dequeue();
+        }
+
+        bool ComboAlive(double nowMs) { double gap = nowMs - lastPressMs; return gap <= ComboGapMs && gap > -PeakWindowMs; }
 
         void RollDay()
         {
@@ -123,19 +130,19 @@ namespace JalraRio
         void Press(double nowMs)
         {
             RollDay();
-            combo = nowMs - lastPressMs <= ComboGapMs ? combo + 1 : 1;
+            combo = ComboAlive(nowMs) ? combo + 1 : 1;
             lastPressMs = nowMs;
             if (combo > bestComboToday) bestComboToday = combo;
             if (combo > bestComboAll) bestComboAll = combo;
-            window.Enqueue(nowMs);
             Trim(nowMs);
+            window.Enqueue(nowMs);
             if (window.Count > peakToday) { peakToday = window.Count; peakTime = DateTime.Now.ToString("HH:mm:ss"); }
             if (window.Count > peakAll) { peakAll = window.Count; peakAllDay = day; }
             dirty = true;
         }
 
         // 连击中断（超过间隔没按）即为 0
-        public int ComboNow() { lock (gate) return lastTickMs - lastPressMs <= ComboGapMs ? combo : 0; }
+        public int ComboNow() { lock (gate) return ComboAlive(lastTickMs) ? combo : 0; }
         public int BestComboToday() { lock (gate) return bestComboToday; }
 
         public void ResetToday() { lock (gate) ClearToday(); Save(); }
@@ -147,7 +154,7 @@ namespace JalraRio
                 RollDay();
                 Trim(nowMs);
                 var o = Dump();
-                o["combo"] = nowMs - lastPressMs <= ComboGapMs ? combo : 0;
+                o["combo"] = ComboAlive(nowMs) ? combo : 0;
                 o["window"] = window.Count;
                 return new JavaScriptSerializer().Serialize(o);
             }

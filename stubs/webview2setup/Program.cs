@@ -11,7 +11,7 @@ static class WebView2Setup
     {
         if (Array.IndexOf(args, "/install") < 0) return 1;
         using (RegistryKey k = Registry.CurrentUser.CreateSubKey(ClientKey))
-            k.SetValue("pv", "0.0.0.0");
+            k.SetValue("pv", "131.0.2903.70");
         return 0;
     }
 }
