@@ -569,6 +569,7 @@ namespace JalraRio
             {
                 var m = new Dictionary<string, object>();
                 foreach (var kv in AppEntry.Cfg.diy) m[kv.Key] = kv.Value;
+                m["dir"] = "/skins/" + Uri.EscapeDataString(skin.name) + "/diy/";   // 键帽皮肤 capskin 所在文件夹
                 if ("custom".Equals(Convert.ToString(m.ContainsKey("bg") ? m["bg"] : "auto")))
                 {
                     string found = null;
