@@ -101,11 +101,7 @@ namespace JalraRio
             foreach (var kv in ps) q.Add(Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(Regex.Replace(kv.Value, "[!'()*]", "")));
             string query = string.Join("&", q);
             using (var md5 = MD5.Create())
-            {
-                var sb = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(query + mixin))) sb.Append(b.ToString("x2"));
-                return query + "&w_rid=" + sb;
-            }
+                return query + "&w_rid=" + BiliWire.Hex(md5.ComputeHash(Encoding.UTF8.GetBytes(query + mixin)));
         }
 
         // cmd 可能带后缀，如 DANMU_MSG:4:0:2:2:2:0

@@ -63,7 +63,7 @@ namespace JalraRio
         {
             var h = new SortedDictionary<string, string>(StringComparer.Ordinal);
             h["x-bili-accesskeyid"] = kid;
-            h["x-bili-content-md5"] = Hex(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(body)));
+            h["x-bili-content-md5"] = BiliWire.Hex(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(body)));
             h["x-bili-signature-method"] = "HMAC-SHA256";
             h["x-bili-signature-nonce"] = Guid.NewGuid().ToString("N");
             h["x-bili-signature-version"] = "1.0";
@@ -71,15 +71,8 @@ namespace JalraRio
             var lines = new List<string>();
             foreach (var kv in h) lines.Add(kv.Key + ":" + kv.Value);
             using (var mac = new HMACSHA256(Encoding.UTF8.GetBytes(sec)))
-                h["Authorization"] = Hex(mac.ComputeHash(Encoding.UTF8.GetBytes(string.Join("\n", lines))));
+                h["Authorization"] = BiliWire.Hex(mac.ComputeHash(Encoding.UTF8.GetBytes(string.Join("\n", lines))));
             return BiliWire.Http("POST", ApiBase + path, body, h);
-        }
-
-        static string Hex(byte[] b)
-        {
-            var sb = new StringBuilder();
-            foreach (byte x in b) sb.Append(x.ToString("x2"));
-            return sb.ToString();
         }
 
         void OnCmd(Dictionary<string, object> m)
