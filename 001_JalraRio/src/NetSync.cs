@@ -70,7 +70,7 @@ namespace JalraRio
                 try
                 {
                     string msg = Encode(input.State);
-                    if (msg != null && (msg != last || Environment.TickCount - lastAt >= 500))
+                    if (msg != last || Environment.TickCount - lastAt >= 500)
                     {
                         byte[] b = Encoding.UTF8.GetBytes(msg);
                         u.Send(b, b.Length);
@@ -99,11 +99,8 @@ namespace JalraRio
 
         static string Encode(InputState s)
         {
-            ushort[] keys;
-            // 键集合由输入线程改写，拷贝失败（正被修改）就等下一轮
-            try { keys = new List<ushort>(s.keysDown).ToArray(); } catch (InvalidOperationException) { return null; }
             var d = new Dictionary<string, object>();
-            d["k"] = keys;
+            d["k"] = new List<ushort>(s.keysDown).ToArray();   // 输入线程每次换新集合，不会改写这一个
             d["mx"] = s.mouseX; d["my"] = s.mouseY;
             d["ml"] = s.mouseLeft; d["mr"] = s.mouseRight; d["ms"] = s.mouseSide; d["mw"] = s.mouseWheelDelta;
             d["gp"] = s.gamepadOn; d["gb"] = (int)s.gamepadButtons;
