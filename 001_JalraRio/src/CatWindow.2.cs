@@ -480,10 +480,10 @@ namespace JalraRio
 
         void UpdateFx(InputState st)
         {
-            double now = Environment.TickCount;
+            double now = clock.Elapsed.TotalMilliseconds;
             double dt = now - lastFxMs; lastFxMs = now;
-            // A negative gap (tick counter wrapped) counts as one ~16 ms frame, and a long stall
-            // counts as at most 200 ms, so the sleep ramps below never jump in a single frame.
+            // A negative gap counts as one ~16 ms frame, and a long stall counts as at most
+            // 200 ms, so the sleep ramps below never jump in a single frame.
             if (dt < 0) dt = 16; if (dt > 200) dt = 200;
 
             bool active = st.keysDown.Count > 0 || st.mouseLeft || st.mouseRight || st.mouseSide;

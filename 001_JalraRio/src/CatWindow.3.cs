@@ -34,9 +34,9 @@ namespace JalraRio
             pressOrder.RemoveAll(k => !st.keysDown.Contains(k));
 
             // 键盘连击：3 秒内 ≥40 次按键触发惊喜动画；按键数统计始终累加
-            double nowMs = Environment.TickCount;
+            double nowMs = clock.Elapsed.TotalMilliseconds, tick = Environment.TickCount;
             foreach (ushort k in newDown)
-            { comboStamps.Add(nowMs); stats.CountKey(k, nowMs); }
+            { comboStamps.Add(nowMs); stats.CountKey(k, tick); }
             // Stamps older than 3000 ms are dropped before counting, so the 40-press threshold
             // always applies to a sliding 3-second window. For example, 40 new key-downs between 0
             // and 2999 ms trigger it, but the same 40 spread over 3.5 s do not.
@@ -52,7 +52,7 @@ namespace JalraRio
             // 鼠标按下沿：统计点击 + 点击音效
             bool mL = st.mouseLeft && !prevMouseL, mR = st.mouseRight && !prevMouseR;
             prevMouseL = st.mouseLeft; prevMouseR = st.mouseRight;
-            if (mL || mR) stats.CountMouse(nowMs);
+            if (mL || mR) stats.CountMouse(tick);
 
             // 手柄新按下的按钮 → 统计
             int newPad = st.gamepadOn ? (st.gamepadButtons & ~prevPad) : 0;
@@ -60,7 +60,7 @@ namespace JalraRio
                 for (int i = 0; i < 14; i++)
                 {
                     int flag = OverlayRenderer.XBtnToFlag(i);
-                    if (flag != 0 && (newPad & flag) != 0) stats.CountPad(i, nowMs);
+                    if (flag != 0 && (newPad & flag) != 0) stats.CountPad(i, tick);
                 }
 
             // 音效包：自选包存在则用它，否则用皮肤自带音
@@ -189,7 +189,7 @@ namespace JalraRio
         void PushLive2D(InputState st)
         {
             if (st == null) return;
-            double now = Environment.TickCount;
+            double now = clock.Elapsed.TotalMilliseconds;
 
             // 鼠标位置 → -1~1（猫所在屏幕归一化；缺省置中）
             double mx = 0, my = 0;

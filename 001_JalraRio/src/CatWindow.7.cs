@@ -139,9 +139,9 @@ namespace JalraRio
                 if (hand == "L") { kbTestSlotL = slot; kbTestSlot = -1; }
                 else if (hand == "R") { kbTestSlotR = slot; kbTestSlot = -1; }
                 else { kbTestSlot = slot; kbTestSlotL = -1; kbTestSlotR = -1; }
-                // The deadline is 60 s after now in TickCount milliseconds. It is 0 when nothing
-                // is highlighted.
-                kbTestUntil = (kbTestSlot >= 0 || kbTestSlotL >= 0 || kbTestSlotR >= 0) ? Environment.TickCount + 60000 : 0;
+                // The deadline is 60 s after now on the pet's clock. It is 0 when nothing is
+                // highlighted.
+                kbTestUntil = (kbTestSlot >= 0 || kbTestSlotL >= 0 || kbTestSlotR >= 0) ? clock.Elapsed.TotalMilliseconds + 60000 : 0;
                 res["ok"] = true;
                 return ser.Serialize(res);
             }

@@ -77,6 +77,8 @@ namespace JalraRio
         List<double> comboStamps = new List<double>();
         double surpriseUntil, surpriseStart;
         double lastActivityMs, lastFxMs;
+        // 进程内毫秒时钟：从 0 起，不回绕（TickCount 开机约 24.9 天后变负）
+        readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         double sleepLevel;
         int exId = -1, lastExId = -1, prevExId = -1;
         double exStart, exDur, nextExAt;
