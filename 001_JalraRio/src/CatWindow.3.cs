@@ -87,7 +87,7 @@ namespace JalraRio
                 // This uses the same edge mask as newPad, so holding a button plays its sound only
                 // once.
                 int gd = st.gamepadButtons & ~prevPad;
-                if (stepCount > 0 && gd != 0)
+                if ((packDir != null || stepCount > 0) && gd != 0)
                 {
                     for (int i = 0; i < 16; i++)
                     {

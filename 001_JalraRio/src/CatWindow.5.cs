@@ -306,7 +306,7 @@ namespace JalraRio
                     sb.Append(';');
                 }
             }
-            foreach (string k in new[] { "lefthand", "righthand" })
+            foreach (string k in new[] { "keyboard", "hand", "lefthand", "righthand" })
             {
                 sb.Append('|').Append(k).Append('=');
                 int[] part = c.GetIntArray(sec, k, new int[0]);

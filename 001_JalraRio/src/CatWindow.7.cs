@@ -206,9 +206,6 @@ namespace JalraRio
                         }
                         kbMap = nd;
                     }
-                    // Once a left or right map is sent, the reported count covers only the left
-                    // and right maps. Example: map with 3 keys plus mapL with 2 reports 2.
-                    if (dl != null || dr != null) saved = 0;
                     if (dl != null)
                     {
                         var nl = new Dictionary<ushort, double>();
@@ -238,7 +235,6 @@ namespace JalraRio
                         kbMapR = nr;
                     }
                     // 手柄校准：左/右扳机，码域 0-255。
-                    if (dgl != null || dgr != null) saved = 0;
                     if (dgl != null)
                     {
                         var gl = new Dictionary<ushort, double>();

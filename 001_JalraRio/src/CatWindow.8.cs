@@ -414,9 +414,6 @@ namespace JalraRio
                 dump("  左手", "gp", gpLIdx);
                 dump("  右手", "gp", gpRIdx);
                 File.WriteAllText(Path.Combine(dir, "键位.txt"), list.ToString(), Encoding.UTF8);
-                // The two text files are counted too, so the reported number is two higher than
-                // the images copied.
-                count += 2;
             }
             catch (Exception ex2) { ret["ok"] = false; ret["msg"] = "导出失败: " + ex2.Message; return ret; }
 

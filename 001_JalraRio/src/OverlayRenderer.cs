@@ -99,13 +99,14 @@ namespace JalraRio {
             imgCat = MakeStretch("standard/cat");      Add(imgCat, 20);
             int[] kb = cfg.GetIntArray(cfg.standard, "keyboard", new int[0]);
             int[] ha = cfg.GetIntArray(cfg.standard, "hand", new int[0]);
-            caps = new Image[23]; hands = new Image[23];
-            for (int i = 0; i < 23; i++) {
+            // At least 23 caps and hands are loaded, and as many as the longer list.
+            int n = Math.Max(23, Math.Max(kb.Length, ha.Length));
+            caps = new Image[n]; hands = new Image[n];
+            for (int i = 0; i < n; i++) {
                 caps[i] = MakeStretch("standard/keyboard/" + i); AddTop(caps[i], 30); caps[i].Visibility = Visibility.Collapsed;
                 hands[i] = MakeStretch("standard/hand/" + i); AddTop(hands[i], 50); hands[i].Visibility = Visibility.Collapsed;
             }
-            // If a key code appears twice, the later index wins. Indices must stay below 23, the
-            // fixed size of caps and hands here.
+            // If a key code appears twice, the later index wins.
             for (int i = 0; i < kb.Length; i++) capByKey[(ushort)kb[i]] = i;
             // Standard mode has one hand set, and every entry is tagged as side 1.
             for (int i = 0; i < ha.Length; i++) handByKey[(ushort)ha[i]] = new[] { i, 1 };
