@@ -65,8 +65,8 @@ namespace JalraRio
                 if (k++ > 0) s.Append('+');
                 s.Append(KeyName(v));
             }
-            // An array holding only modifiers yields something like "Ctrl+", with a trailing '+'.
-            return s.Length == 0 ? "" : s.ToString();
+            // An array holding only modifiers drops the trailing '+', giving "Ctrl+Shift".
+            return k == 0 ? s.ToString().TrimEnd('+') : s.ToString();
         }
 
         static string KeyName(ushort k)

@@ -630,9 +630,9 @@ namespace JalraRio
             {
                 int i; if (int.TryParse(name.Substring(4), out i))
                 {
-                    // Mode indices map as 0 → keyboard, 1 → standard and 2 → gamepad. Any other
-                    // index selects tablet.
-                    string mm = i == 2 ? "gamepad" : i == 1 ? "standard" : i == 0 ? "keyboard" : "tablet";
+                    // Mode indices follow ModeCombos: 0 → standard, 1 → keyboard and 2 → gamepad.
+                    // Any other index selects tablet.
+                    string mm = i == 2 ? "gamepad" : i == 1 ? "keyboard" : i == 0 ? "standard" : "tablet";
                     SetMode(mm);
                 }
             }

@@ -343,8 +343,8 @@ namespace JalraRio
                 { this.Left = wx; this.Top = wy; }
             }
             else
-            { Left = (SystemParameters.WorkArea.Width - Width) / 2.0;
-              Top = (SystemParameters.WorkArea.Height - Height) / 2.0; }
+            { Left = SystemParameters.WorkArea.Left + (SystemParameters.WorkArea.Width - Width) / 2.0;
+              Top = SystemParameters.WorkArea.Top + (SystemParameters.WorkArea.Height - Height) / 2.0; }
 
             // 显示到任务栏
             ShowInTaskbar = c.GetNext<bool>("show_taskbar", true);

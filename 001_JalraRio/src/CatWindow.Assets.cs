@@ -74,6 +74,7 @@ namespace JalraRio
                 while (Directory.Exists(Path.Combine(skinsDir, name + " " + n))) n++;
                 name = name + " " + n;
                 destSkin = Path.Combine(skinsDir, name);
+                marker = Path.Combine(destSkin, "img", ".imported_model");
             }
             string dirName = ModelDirFor(AppEntry.Cfg.mode);
             string dest = Path.Combine(destSkin, "img", dirName, "cat_model");
@@ -115,11 +116,11 @@ namespace JalraRio
                 if (Directory.Exists(dest)) Directory.Delete(dest, true);
                 Directory.CreateDirectory(dest);
                 CopyDir(modelDir, dest);
-                // assetVer is bumped before the reload, then the keymap and the model are reloaded
-                // against the new files.
+                // assetVer is bumped before the reload, then the keymap is reloaded and the mode
+                // applied, which loads and shows the new model where the mode's Live2D is on.
                 assetVer++;
                 LoadKeymap();
-                ReloadCurrentModel();
+                ApplyMode();
                 res["ok"] = true; res["msg"] = modeName + "模式的 Live2D 模型已替换并生效";
                 Log.W("替换模型: skin=" + skin.name + " dir=" + dirName + " <- " + modelDir);
             }

@@ -133,8 +133,8 @@ namespace JalraRio
             }
             else
             {
-                Left = (SystemParameters.WorkArea.Width - Width) / 2;
-                Top = (SystemParameters.WorkArea.Height - Height) / 2;
+                Left = SystemParameters.WorkArea.Left + (SystemParameters.WorkArea.Width - Width) / 2;
+                Top = SystemParameters.WorkArea.Top + (SystemParameters.WorkArea.Height - Height) / 2;
             }
 
             root = new Grid();

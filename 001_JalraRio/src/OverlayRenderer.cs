@@ -412,11 +412,8 @@ namespace JalraRio {
                 try {
                     var win = Application.Current.MainWindow;
                     win.PointToScreen(new Point(0, 0));
-                    // The screen is chosen by the X coordinate alone. If no screen matches, the
-                    // primary screen is used.
-                    foreach (var s in System.Windows.Forms.Screen.AllScreens) {
-                        if (screenX >= s.Bounds.X && screenX < s.Bounds.X + s.Bounds.Width) { scr = s.Bounds; break; }
-                    }
+                    // The screen that holds the point is used, or the nearest one if none does.
+                    scr = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)screenX, (int)screenY)).Bounds;
                 } catch (Exception) { }
                 regionX = scr.X; regionY = scr.Y; regionW = scr.Width; regionH = scr.Height;
             }
@@ -449,8 +446,9 @@ namespace JalraRio {
 
         private void UpdateTablet(InputState s) {
             if (imgTablet == null) return;
-            // Mouse coordinates are scaled by pxToDip before the region test.
-            Point p = MapScreenToCanvas(s.mouseX * pxToDip, s.mouseY * pxToDip);
+            // Mouse coordinates are screen pixels, the same units as the region, so they are passed
+            // unscaled.
+            Point p = MapScreenToCanvas(s.mouseX, s.mouseY);
             Canvas.SetLeft(imgTablet, p.X - imgTablet.Width / 2);
             Canvas.SetTop(imgTablet, p.Y - imgTablet.Height / 2);
             Canvas.SetLeft(imgTabletL, p.X - imgTabletL.Width / 2);
