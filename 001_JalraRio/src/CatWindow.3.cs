@@ -83,11 +83,10 @@ namespace JalraRio
                 && AppEntry.Cfg.mode == "gamepad")
             {
                 // 手柄：每个新按下的按钮播其对应键位的音
-                int stepCount = skin.SoundCount(dir);
                 // This uses the same edge mask as newPad, so holding a button plays its sound only
                 // once.
                 int gd = st.gamepadButtons & ~prevPad;
-                if ((packDir != null || stepCount > 0) && gd != 0)
+                if (gd != 0)
                 {
                     for (int i = 0; i < 16; i++)
                     {
@@ -99,7 +98,7 @@ namespace JalraRio
                         // cap 7 with 5 sounds plays sound 2.
                         string wav = packDir != null
                             ? SoundHub.PackSound(packDir, capi % total)
-                            : skin.FindSound(dir, capi % stepCount);
+                            : skin.FindSound(dir, capi % total);
                         if (wav != null) sound.Play(wav);
                     }
                 }
