@@ -16,15 +16,16 @@ namespace JalraRio.Tests
 
         static string Xdo(params string[] args)
         {
-            var psi = new ProcessStartInfo("xdotool", string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var psi = new ProcessStartInfo("timeout", "30 xdotool " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
         }
 
-        // 等到名为 name 的按钮（Mono 的对话框按钮是独立 X 窗口）出现并点它
+        // 等到名为 name 的按钮（Mono 的对话框按钮是独立 X 窗口）出现并点它。
+        // 只用一条 X 连接等（search --sync，Xdo 限 30 秒）：程序启动时若不断有新连接开关，Xvfb 偶尔会拒绝它的连接
         static void Click(string name)
         {
-            string w = null;
-            Assert.True(TestUtil.WaitFor(() => (w = Xdo("search", "--onlyvisible", "--name", "'^" + name + "$'")).Length > 0, 30000), "没有出现按钮 " + name);
+            string w = Xdo("search", "--sync", "--onlyvisible", "--name", "'^" + name + "$'");
+            Assert.True(w.Length > 0, "没有出现按钮 " + name);
             Xdo("mousemove", "--window", w.Split('\n')[0], "5", "5", "click", "1");
         }
 
