@@ -67,10 +67,11 @@ namespace JalraRio.Tests
             { type = r.ContentType; return sr.ReadToEnd(); }
         }
 
-        public static string Post(string url, string body)
+        public static string Post(string url, string body, string origin = null)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "POST";
+            if (origin != null) req.Headers["Origin"] = origin;
             byte[] b = Encoding.UTF8.GetBytes(body);
             req.ContentLength = b.Length;
             using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);

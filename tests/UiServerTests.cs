@@ -73,6 +73,18 @@ namespace JalraRio.Tests
         }
 
         [Fact]
+        public void PostFromAnotherSiteIsRefused()
+        {
+            bool applied = false;
+            ui.OnApply = d => { applied = true; return "{\"ok\":true}"; };
+            var ex = Assert.Throws<WebException>(() => TestUtil.Post(url + "/api/config", "{}", "http://evil.example"));
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)ex.Response).StatusCode);
+            Assert.False(applied);
+            Assert.Equal("{\"ok\":true}", TestUtil.Post(url + "/api/config", "{}", url));    // 配置页自己的 POST 照常
+            Assert.True(applied);
+        }
+
+        [Fact]
         public void UnboundPostAnswersNotBound()
         {
             Assert.Contains("未绑定", TestUtil.Post(url + "/api/keybind", "{}"));

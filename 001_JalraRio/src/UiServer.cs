@@ -74,7 +74,8 @@ namespace JalraRio {
                     int n = ns.Read(buf, 0, buf.Length); if (n <= 0) break;
                     ms.Write(buf, 0, n);
                     if (ms.Length > 1024 * 1024) break;
-                    hdrEnd = Encoding.UTF8.GetString(ms.ToArray()).IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                    // ASCII 解码一字节一字符，找到的下标就是字节偏移（头部里有中文也不错位）
+                    hdrEnd = Encoding.ASCII.GetString(ms.ToArray()).IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 }
                 if (hdrEnd < 0) { c.Close(); return; }
                 var raw = ms.ToArray();
@@ -84,6 +85,7 @@ namespace JalraRio {
                 var reqp = lines[0].Split(' ');
                 var method = reqp[0]; var path = reqp.Length > 1 ? reqp[1] : "/"; var q = path.IndexOf('?'); if (q >= 0) path = path.Substring(0, q);
                 int clen = 0; foreach (var l in lines) { if (l.Length > 15 && l.Substring(0, 15).ToLower() == "content-length:") int.TryParse(l.Substring(15).Trim(), out clen); }
+                string origin = null; foreach (var l in lines) { if (l.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase)) origin = l.Substring(7).Trim(); }
                 var body = new byte[clen];
                 int have = raw.Length - hdrEnd - 4; if (have < 0) have = 0; int copy = Math.Min(have, body.Length); if (copy > 0) Array.Copy(raw, hdrEnd + 4, body, 0, copy);
                 int rem = body.Length - copy; while (rem > 0) { int n = ns.Read(buf, 0, Math.Min(buf.Length, rem)); if (n <= 0) break; Array.Copy(buf, 0, body, body.Length - rem, n); rem -= n; }
@@ -110,7 +112,10 @@ namespace JalraRio {
                             ns.Write(hdb, 0, hdb.Length); ns.Write(denied, 0, denied.Length); ns.Flush(); c.Close(); return;
                         }
                     }
-                    if (method == "POST") {
+                    // 浏览器里别的网页发来的 POST（Origin 不是本服务自己的地址）一律 403；没有 Origin 的本机程序照常
+                    int lp = ((IPEndPoint)c.Client.LocalEndPoint).Port;
+                    if (method == "POST" && origin != null && origin != "http://127.0.0.1:" + lp && origin != "http://localhost:" + lp) { status = "403 Forbidden"; ctype = "application/json"; resp = ErrJson("forbidden origin"); }
+                    else if (method == "POST") {
                         ctype = "application/json";
                         Dictionary<string,object> d = null;
                         try { d = ser.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(body)); } catch (Exception) { }
