@@ -29,6 +29,23 @@ namespace JalraRio.Tests
         }
 
         [Fact]
+        public void NewSettingsStopTheThreadStillWaitingOnTheOldFeed()
+        {
+            using (var slow = new DanmakuFeedStub { Delay = 2000 })
+            using (var feed = new DanmakuFeedStub())
+            {
+                slow.Start(); feed.Start();
+                var hub = new DanmakuHub();
+                hub.Configure(true, slow.BaseUrl + "/events", 3000);
+                Assert.True(TestUtil.WaitFor(() => slow.Requests == 1));
+                hub.Configure(true, feed.BaseUrl + "/events", 60000);   // 旧请求 1.5 s 内回不来
+                Assert.True(TestUtil.WaitFor(() => feed.Requests >= 1));
+                Assert.False(TestUtil.WaitFor(() => feed.Requests > 1, 5000));   // 一分钟一次：旧线程没有跟着轮询
+                hub.Configure(false, "", 500);
+            }
+        }
+
+        [Fact]
         public void FeedDownSetsLastError()
         {
             var hub = new DanmakuHub();

@@ -19,10 +19,11 @@ namespace JalraRio
         /// settings under it once per round, so a change takes effect on the next request.
         /// </summary>
         private readonly object lk = new object();
-        private Thread thread;
+        private volatile Thread thread;
         /// <summary>
         /// The stop flag is volatile so the polling thread sees it without taking the lock. Both
-        /// the loop and Sleep check it.
+        /// the loop and Sleep check it, and that thread is still the current one: an old thread
+        /// that outlived the join sees the flag set again for its successor and must stop too.
         /// </summary>
         private volatile bool running;
         private bool enabled;
@@ -82,7 +83,7 @@ namespace JalraRio
 
         private void Loop()
         {
-            while (running)
+            while (running && thread == Thread.CurrentThread)
             {
                 string u;
                 int iv;
@@ -169,7 +170,7 @@ namespace JalraRio
             // Sleeps in 200 ms steps so a stop is noticed quickly. The total rounds up to the next
             // step: 500 ms waits 600 ms, and 3000 ms waits 3000 ms.
             int step = 200, done = 0;
-            while (running && done < ms)
+            while (running && thread == Thread.CurrentThread && done < ms)
             {
                 Thread.Sleep(step);
                 done += step;
