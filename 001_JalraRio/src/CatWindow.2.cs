@@ -114,10 +114,13 @@ namespace JalraRio
             name = name.Trim();
             if (name.Length == 0) { rr["msg"] = "文件名不能当表情名用，请改个名字再上传"; return rr; }
             // Names must be unique in the model's expression list. A duplicate is refused instead
-            // of replaced, so the user has to delete it first.
+            // of replaced, so the user has to delete it first. So is a name whose file another
+            // entry (shipped, or renamed since) already uses, so that file is never overwritten.
             foreach (var ex in ModelExprList())
             {
                 if (Convert.ToString(ex["name"]) == name) { rr["msg"] = "已有同名表情「" + name + "」，想替换请先在列表里删掉它"; return rr; }
+                if (string.Equals(Convert.ToString(ex["file"]).Replace('\\', '/'), "expressions/" + name + ".exp3.json", StringComparison.OrdinalIgnoreCase))
+                { rr["msg"] = "表情「" + ex["name"] + "」已在用文件 " + name + ".exp3.json，请把要上传的文件改个名字"; return rr; }
             }
             try
             {
@@ -168,6 +171,7 @@ namespace JalraRio
             string dir = Path.GetDirectoryName(jp);
             // Whether the expression was uploaded must be read before the lists are changed.
             bool up = UploadedExprNames(dir).Contains(name);
+            string ef = null;
             try
             {
                 string bak = jp + ".origbak";
@@ -180,16 +184,16 @@ namespace JalraRio
                 {
                     var exps = (ArrayList)eo;
                     // The loop walks backwards so RemoveAt does not skip entries. Every entry with
-                    // this name is removed, not just the first.
+                    // this name is removed, not just the first; its File is the file handled below.
                     for (int i = exps.Count - 1; i >= 0; i--)
                     {
                         var e = exps[i] as Dictionary<string, object>;
-                        if (e != null && Convert.ToString(e.ContainsKey("Name") ? e["Name"] : "") == name) exps.RemoveAt(i);
+                        if (e != null && Convert.ToString(e.ContainsKey("Name") ? e["Name"] : "") == name)
+                        { if (e.ContainsKey("File")) ef = Path.Combine(dir, Convert.ToString(e["File"])); exps.RemoveAt(i); }
                     }
                     File.WriteAllText(jp, ser.Serialize(root), new UTF8Encoding(false));
                 }
-                string ef = Path.Combine(dir, "expressions", name + ".exp3.json");
-                if (File.Exists(ef))
+                if (ef != null && File.Exists(ef))
                 {
                     // An uploaded file is deleted outright. A file that shipped with the model is
                     // moved to expressions/_removed, and an older copy there is replaced.
@@ -200,7 +204,7 @@ namespace JalraRio
                         {
                             string rd = Path.Combine(dir, "expressions", "_removed");
                             Directory.CreateDirectory(rd);
-                            string dst = Path.Combine(rd, name + ".exp3.json");
+                            string dst = Path.Combine(rd, Path.GetFileName(ef));
                             if (File.Exists(dst)) File.Delete(dst);
                             File.Move(ef, dst);
                         }
