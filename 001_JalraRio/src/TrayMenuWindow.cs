@@ -32,7 +32,7 @@ namespace JalraRio
         private static extern int SetWindowLong(IntPtr h, int i, int v);
 
         private double tx, ty;
-        private bool placed;
+        private bool placed, closing;
 
         public TrayMenuWindow(double cursorX, double cursorY, bool petMode,
             Action onSettings, Action onTogglePet, Action onExit)
@@ -60,8 +60,10 @@ namespace JalraRio
             Opacity = 0;
             Content = BuildPanel(petMode, onSettings, onTogglePet, onExit);
             // Losing focus closes the menu, so clicking anywhere else dismisses it like a native
-            // context menu; this relies on ShowActivated so the window has focus to lose.
-            Deactivated += (_, _) => Close();
+            // context menu; this relies on ShowActivated so the window has focus to lose. A close
+            // already under way also deactivates the window, and must not be closed again.
+            Closing += (_, _) => closing = true;
+            Deactivated += (_, _) => { if (!closing) Close(); };
             PreviewKeyDown += (o, e) => { if (e.Key == Key.Escape) Close(); };
             ContentRendered += (_, _) => PlaceNow();
             // 保险机制：ContentRendered 有可能迟迟不触发。
