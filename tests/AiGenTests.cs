@@ -39,8 +39,8 @@ namespace JalraRio.Tests
                 ark.Start(); ToStub.Base = ark.BaseUrl;
                 string png = Path.Combine(TestUtil.TempDir(), "x.png");
                 string err = AiGen.Generate("wrong-key", "seedream", "猫", png);
-                Assert.StartsWith("生成失败: ", err);
-                Assert.Contains("401", err);
+                Assert.StartsWith("API 错误: ", err);
+                Assert.Contains("The API key in the request is invalid.", err);
                 Assert.False(File.Exists(png));
             }
         }

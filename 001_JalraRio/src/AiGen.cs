@@ -49,7 +49,12 @@ namespace JalraRio
             // bytes, not string characters.
             r.ContentLength = b.Length;
             using (var w = r.GetRequestStream()) w.Write(b, 0, b.Length);
-            using (var resp = (HttpWebResponse)r.GetResponse())
+            // An error status still carries the service's JSON (its "error" message), so that body
+            // is returned like any other for the caller to check.
+            HttpWebResponse er;
+            try { er = (HttpWebResponse)r.GetResponse(); }
+            catch (WebException we) { er = we.Response as HttpWebResponse; if (er == null) throw; }
+            using (var resp = er)
             using (var s = resp.GetResponseStream()) return Encoding.UTF8.GetString(ReadAll(s));
         }
 
@@ -219,12 +224,12 @@ namespace JalraRio
                                     File.WriteAllBytes(Path.Combine(outDir, local), data);
                                     saved++;
                                 }
-                                catch (Exception) { }
+                                catch (Exception ex) { return "拆分失败: " + fn + ": " + ex.Message; }
                             }
                         }
                     }
-                    // The job counts as done once at least one file is saved; if none are, polling
-                    // continues until the limit.
+                    // The job counts as done once every reported file is saved (a failed one ends
+                    // it above); if none are reported yet, polling continues until the limit.
                     if (saved > 0) return null;
                 }
                 return "ComfyUI 处理超时（15 分钟无输出）";
