@@ -471,11 +471,12 @@ namespace JalraRio
         }
 
         // 表情组合独占：组合整体按住期间这些键不出现在推送的按键列表里；任一键松开即解除
+        // （两条线程都会读这个集合，所以解除时换一个新的空集合，不在原集合上 Clear）
         void SyncExprBlock(InputState s)
         {
             if (s == null) return;
             if (exprBlockKeys.Count > 0)
-            { bool allDown = true; foreach (ushort k in exprBlockKeys) if (!s.keysDown.Contains(k)) { allDown = false; break; } if (!allDown) exprBlockKeys.Clear(); }
+            { bool allDown = true; foreach (ushort k in exprBlockKeys) if (!s.keysDown.Contains(k)) { allDown = false; break; } if (!allDown) exprBlockKeys = new HashSet<ushort>(); }
             if (exprBlockKeys.Count == 0)
                 for (int i = 0; i < comboExpr.Count; i++)
                 {
@@ -491,7 +492,7 @@ namespace JalraRio
         {
             if (s == null) return;
             if (exprBlockKeys.Count > 0)
-            { bool allDown = true; foreach (ushort k in exprBlockKeys) if (!s.keysDown.Contains(k)) { allDown = false; break; } if (!allDown) exprBlockKeys.Clear(); }
+            { bool allDown = true; foreach (ushort k in exprBlockKeys) if (!s.keysDown.Contains(k)) { allDown = false; break; } if (!allDown) exprBlockKeys = new HashSet<ushort>(); }
             List<KeyValuePair<string, ushort[]>> all = new List<KeyValuePair<string, ushort[]>>();
             // Only the first 4 face combos are used, matching the 4 face images looked up in
             // PushOverlayConfig.

@@ -212,11 +212,13 @@ namespace JalraRio
                     CreateNoWindow = true, UseShellExecute = false,
                     RedirectStandardOutput = true
                 };
-                var p = Process.Start(psi);
-                if (p == null) return null;
-                string o = p.StandardOutput.ReadToEnd();
-                p.WaitForExit(5000);
-                return o;
+                using (var p = Process.Start(psi))
+                {
+                    if (p == null) return null;
+                    string o = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit(5000);
+                    return o;
+                }
             }
             catch (Exception) { return null; }
         }
@@ -623,7 +625,8 @@ namespace JalraRio
                 updPercent = 0;
                 wc.DownloadProgressChanged += delegate(object s2, System.Net.DownloadProgressChangedEventArgs e2)
                 { updPercent = e2.ProgressPercentage; };
-                wc.DownloadFile(new Uri(updUrl), exe);
+                // DownloadProgressChanged fires only for the async download, so this waits on it.
+                wc.DownloadFileTaskAsync(new Uri(updUrl), exe).GetAwaiter().GetResult();
                 updState = "launching";
                 Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
                 updState = "launched";

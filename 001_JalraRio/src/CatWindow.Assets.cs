@@ -157,9 +157,9 @@ namespace JalraRio
         {
             foreach (string f in Directory.GetFiles(src))
             {
-                // A file that fails to copy is skipped silently; existing files in the target are
-                // overwritten.
-                try { File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true); } catch (Exception) { }
+                // A file that fails to copy ends the copy with its error, which the caller reports;
+                // existing files in the target are overwritten.
+                File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true);
             }
             foreach (string d in Directory.GetDirectories(src))
             {
