@@ -168,6 +168,7 @@ namespace Setup
                 catch (Exception ex)
                 {
                     lastError = ex.Message;
+                    try { Directory.Delete(tmp, true); } catch (Exception) { }  // 解压到一半或复制失败时不留临时目录
                     if (form != null && form.IsHandleCreated)
                         form.BeginInvoke((MethodInvoker)delegate {
                             MessageBox.Show(form, S(8) + ": " + ex.Message, S(9), MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -240,8 +241,8 @@ namespace Setup
                 FileName = exePath, Arguments = "/silent /install",
                 UseShellExecute = false, CreateNoWindow = true
             };
-            Process p = Process.Start(psi);
-            p.WaitForExit(5 * 60 * 1000);
+            using (Process p = Process.Start(psi))
+                p.WaitForExit(5 * 60 * 1000);
             try { File.Delete(exePath); } catch (Exception) { }
         }
 
