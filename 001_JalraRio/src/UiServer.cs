@@ -84,8 +84,8 @@ namespace JalraRio {
                 if (lines.Length == 0) { c.Close(); return; }
                 var reqp = lines[0].Split(' ');
                 var method = reqp[0]; var path = reqp.Length > 1 ? reqp[1] : "/"; var q = path.IndexOf('?'); if (q >= 0) path = path.Substring(0, q);
-                int clen = 0; foreach (var l in lines) { if (l.Length > 15 && l.Substring(0, 15).ToLower() == "content-length:") int.TryParse(l.Substring(15).Trim(), out clen); }
-                string origin = null; foreach (var l in lines) { if (l.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase)) origin = l.Substring(7).Trim(); }
+                int clen = 0; string origin = null;
+                foreach (var l in lines) { if (l.Length > 15 && l.Substring(0, 15).ToLower() == "content-length:") int.TryParse(l.Substring(15).Trim(), out clen); if (l.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase)) origin = l.Substring(7).Trim(); }
                 var body = new byte[clen];
                 int have = raw.Length - hdrEnd - 4; if (have < 0) have = 0; int copy = Math.Min(have, body.Length); if (copy > 0) Array.Copy(raw, hdrEnd + 4, body, 0, copy);
                 int rem = body.Length - copy; while (rem > 0) { int n = ns.Read(buf, 0, Math.Min(buf.Length, rem)); if (n <= 0) break; Array.Copy(buf, 0, body, body.Length - rem, n); rem -= n; }
