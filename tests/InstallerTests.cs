@@ -47,7 +47,7 @@ namespace JalraRio.Tests
             string home = TestUtil.TempDir(), target = Path.Combine(home, ".local", "share", "JalraRioPet");
             TestUtil.Touch(Path.Combine(target, "config.json"), "{\"skin\":\"我的\"}");
             TestUtil.Touch(Path.Combine(target, "stats.json"), "{\"day\":\"mine\"}");
-            using (var p = Run(Path.Combine(TestUtil.RepoRoot(), "003_Setup", "bin", "Debug", "Setup.exe"), home, home))
+            using (var p = Run(Path.Combine(TestUtil.RepoRoot(), "Setup", "bin", "Debug", "Setup.exe"), home, home))
             {
                 // Mono 没有 COM：第 4 步建快捷方式失败，弹出失败提示
                 Click("OK");
@@ -67,7 +67,7 @@ namespace JalraRio.Tests
         static string[] Installed(out string home, out string app, out string cwd)
         {
             home = TestUtil.TempDir(); app = Path.Combine(home, "app"); cwd = Path.Combine(home, "cwd");
-            File.Copy(Path.Combine(TestUtil.RepoRoot(), "002_Setup", "bin", "Debug", "uninstall.exe"), Path.Combine(Directory.CreateDirectory(app).FullName, "uninstall.exe"));
+            File.Copy(Path.Combine(TestUtil.RepoRoot(), "Uninstall", "bin", "Debug", "uninstall.exe"), Path.Combine(Directory.CreateDirectory(app).FullName, "uninstall.exe"));
             TestUtil.Touch(Path.Combine(app, "skins", "a.png"));
             string[] marks = { Path.Combine(home, "Desktop", "八爪桌宠.lnk"), Path.Combine(home, "Desktop", "主播窝桌宠.lnk"), Path.Combine(cwd, "八爪桌宠", "八爪桌宠.lnk") };
             foreach (string m in marks) TestUtil.Touch(m);

@@ -51,7 +51,7 @@ namespace JalraRio.Tests
         public void ShippedDefaultSkinHasEveryDefaultSlotAndSounds()
         {
             // 默认皮肤随 exe 输出；每种模式的底图、角色、默认键位的键帽/手/表情图都在
-            string skins = Path.Combine(TestUtil.RepoRoot(), "001_JalraRio", "skins");
+            string skins = Path.Combine(TestUtil.RepoRoot(), "JalraRio", "skins");
             var s = new Skin(Path.Combine(skins, "白哥侧身模版"), "白哥侧身模版");
             Assert.Contains("白哥侧身模版", Skin.ListSkins(skins));
             var cfg = new AppConfig(); cfg.FillDefaults();
