@@ -156,12 +156,12 @@ namespace JalraRio
             sound.SetDmVolume(AppEntry.Cfg.GetNext("dm_sound_volume", 80));
             sound.SetSkinKey(AppEntry.Cfg.skin);
             stats.Init(Path.Combine(AppEntry.BaseDir, "stats.json"));
-            stats.OnPeak += (stp, avg, st) => OnPeakBurst(stp, avg, st);
+            stats.OnPeak += (n, cps, time) => OnPeakBurst(n, cps, time);
             danmaku.OnEvent += (name, detail) => OnDanmakuEvent(name, detail);
-            bili.OnGift += (u, g, c) => OnBiliGift(u, g, c);
-            bili.OnDanmaku += (u, m) => OnBiliDanmaku(u, m);
-            obili.OnGift += (u, g, c) => OnBiliGift(u, g, c);
-            obili.OnDanmaku += (u, m) => OnBiliDanmaku(u, m);
+            bili.OnGift += (g, u, c) => OnBiliGift(g, u, c);
+            bili.OnDanmaku += (m, u) => OnBiliDanmaku(m, u);
+            obili.OnGift += (g, u, c) => OnBiliGift(g, u, c);
+            obili.OnDanmaku += (m, u) => OnBiliDanmaku(m, u);
             ApplyDanmaku(AppEntry.Cfg);
             SetupNetwork();
             StartTimer();
