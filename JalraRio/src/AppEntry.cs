@@ -101,10 +101,9 @@ namespace JalraRio {
           Verb = "runas",
           WorkingDirectory = BaseDir
         };
-        Process pr = Process.Start(psi);
         // Any start that throws, including a cancelled UAC prompt, returns false through the
         // catch.
-        return pr != null;
+        return Process.Start(psi) != null;
       } catch (Exception e) {
         Log.W("提权启动失败: " + e.Message);
         return false;

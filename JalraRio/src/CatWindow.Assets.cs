@@ -175,8 +175,8 @@ namespace JalraRio
             var map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             // Letters and digits map to their own ASCII codes, which equal the Windows virtual-key
             // codes for those keys. Lookups ignore case, so "a" finds 65.
-            for (int i = (int)'A'; i <= (int)'Z'; i++) map[((char)i).ToString()] = i;
-            for (int i = (int)'0'; i <= (int)'9'; i++) map[((char)i).ToString()] = i;
+            for (int i = 'A'; i <= 'Z'; i++) map[((char)i).ToString()] = i;
+            for (int i = '0'; i <= '9'; i++) map[((char)i).ToString()] = i;
             // F1 is 0x70, so F12 is 0x70 + 11 = 0x7B.
             for (int i = 1; i <= 12; i++) map["F" + i] = 0x70 + (i - 1);   // VK_F1..F12
             map["Space"] = 0x20; map["空格"] = 0x20;

@@ -232,8 +232,8 @@ namespace JalraRio
             }
 
             // 摇杆偏转幅度
-            double sl = Math.Sqrt((double)st.stickLX * st.stickLX + (double)st.stickLY * st.stickLY);
-            double sr = Math.Sqrt((double)st.stickRX * st.stickRX + (double)st.stickRY * st.stickRY);
+            double sl = Math.Sqrt(st.stickLX * st.stickLX + st.stickLY * st.stickLY);
+            double sr = Math.Sqrt(st.stickRX * st.stickRX + st.stickRY * st.stickRY);
 
             StringBuilder sb = new StringBuilder(160);
             sb.Append("{\"mx\":").Append(F(mx)).Append(",\"my\":").Append(F(my));
@@ -249,7 +249,7 @@ namespace JalraRio
             // resting drift does not register.
             sb.Append(",\"ssl\":").Append(sl > 0.15 ? 1 : 0);
             sb.Append(",\"ssr\":").Append(sr > 0.15 ? 1 : 0);
-            sb.Append(",\"gb\":").Append((int)st.gamepadButtons);
+            sb.Append(",\"gb\":").Append(st.gamepadButtons);
             sb.Append(",\"fc\":").Append(renderer != null ? renderer.CurrentFace : -1);
             sb.Append(",\"sl\":").Append(F(sleepLevel));
             sb.Append(",\"ex\":").Append(exId);

@@ -150,15 +150,15 @@ namespace JalraRio
                 LoadKeymap();
                 var d = new Dictionary<string, object>();
                 // JSON object keys must be strings, so key codes are sent as their decimal text.
-                foreach (var kv in kbMap) d[Convert.ToString((int)kv.Key)] = kv.Value;
+                foreach (var kv in kbMap) d[Convert.ToString(kv.Key)] = kv.Value;
                 var dl = new Dictionary<string, object>();
-                foreach (var kv in kbMapL) dl[Convert.ToString((int)kv.Key)] = kv.Value;
+                foreach (var kv in kbMapL) dl[Convert.ToString(kv.Key)] = kv.Value;
                 var dr = new Dictionary<string, object>();
-                foreach (var kv in kbMapR) dr[Convert.ToString((int)kv.Key)] = kv.Value;
+                foreach (var kv in kbMapR) dr[Convert.ToString(kv.Key)] = kv.Value;
                 var dgl = new Dictionary<string, object>();
-                foreach (var kv in kbMapGL) dgl[Convert.ToString((int)kv.Key)] = kv.Value;
+                foreach (var kv in kbMapGL) dgl[Convert.ToString(kv.Key)] = kv.Value;
                 var dgr = new Dictionary<string, object>();
-                foreach (var kv in kbMapGR) dgr[Convert.ToString((int)kv.Key)] = kv.Value;
+                foreach (var kv in kbMapGR) dgr[Convert.ToString(kv.Key)] = kv.Value;
                 res["ok"] = true; res["map"] = d;
                 res["mapL"] = dl; res["mapR"] = dr;
                 res["mapGL"] = dgl; res["mapGR"] = dgr;    // 手柄校准：左扳机 / 右扳机
@@ -269,11 +269,11 @@ namespace JalraRio
                     var outDR = new Dictionary<string, object>();
                     var outDGL = new Dictionary<string, object>();
                     var outDGR = new Dictionary<string, object>();
-                    foreach (var kv in kbMap) outD[Convert.ToString((int)kv.Key)] = kv.Value;
-                    foreach (var kv in kbMapL) outDL[Convert.ToString((int)kv.Key)] = kv.Value;
-                    foreach (var kv in kbMapR) outDR[Convert.ToString((int)kv.Key)] = kv.Value;
-                    foreach (var kv in kbMapGL) outDGL[Convert.ToString((int)kv.Key)] = kv.Value;
-                    foreach (var kv in kbMapGR) outDGR[Convert.ToString((int)kv.Key)] = kv.Value;
+                    foreach (var kv in kbMap) outD[Convert.ToString(kv.Key)] = kv.Value;
+                    foreach (var kv in kbMapL) outDL[Convert.ToString(kv.Key)] = kv.Value;
+                    foreach (var kv in kbMapR) outDR[Convert.ToString(kv.Key)] = kv.Value;
+                    foreach (var kv in kbMapGL) outDGL[Convert.ToString(kv.Key)] = kv.Value;
+                    foreach (var kv in kbMapGR) outDGR[Convert.ToString(kv.Key)] = kv.Value;
                     // All five maps are always written together, so the file holds the merged
                     // state.
                     Directory.CreateDirectory(Path.GetDirectoryName(path));

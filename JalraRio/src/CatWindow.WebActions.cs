@@ -165,8 +165,7 @@ namespace JalraRio
                     else
                     {
                         // Next(4) gives an expression index from 0 to 3.
-                        long r = new Random().Next(4);
-                        OnDanmakuEvent("face", r.ToString());
+                        OnDanmakuEvent("face", new Random().Next(4).ToString());
                         OnDanmakuEvent("motion", "1");
                         dict["ok"] = true; dict["msg"] = "已触发测试：随机表情 + 动作";
                     }

@@ -128,8 +128,8 @@ namespace JalraRio
             // centred in the work area.
             if (sx != null && sy != null)
             {
-                Left = (double)AppConfig.ToInt(sx);
-                Top = (double)AppConfig.ToInt(sy);
+                Left = AppConfig.ToInt(sx);
+                Top = AppConfig.ToInt(sy);
             }
             else
             {

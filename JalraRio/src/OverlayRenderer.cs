@@ -433,8 +433,8 @@ namespace JalraRio {
             if (bb.IsEmpty) bb = new Rect(0, 0, 1, 1);
             // These factors convert mousebg image pixels to window units. For example, a 1280 px
             // image in a 640-wide window gives a scale of 0.5, so bbox X 200 maps to 100.
-            double scale = (double)winW / Math.Max(1, skin.GetImage("standard/mousebg") != null ? skin.GetImage("standard/mousebg").PixelWidth : 1);
-            double ysc = (double)winH / Math.Max(1, skin.GetImage("standard/mousebg") != null ? skin.GetImage("standard/mousebg").PixelHeight : 1);
+            double scale = winW / Math.Max(1, skin.GetImage("standard/mousebg") != null ? skin.GetImage("standard/mousebg").PixelWidth : 1);
+            double ysc = winH / Math.Max(1, skin.GetImage("standard/mousebg") != null ? skin.GetImage("standard/mousebg").PixelHeight : 1);
             double mapX = bb.X * scale + nx * bb.Width * scale;
             double mapY = bb.Y * ysc + ny * bb.Height * ysc;
 

@@ -58,8 +58,7 @@ namespace JalraRio {
                 TcpClient c = null;
                 try {
                     c = listener.AcceptTcpClient();
-                    TcpClient cc = c;
-                    ThreadPool.QueueUserWorkItem(delegate(object o) { Handle(cc); });
+                    ThreadPool.QueueUserWorkItem(delegate(object o) { Handle(c); });
                 } catch (Exception) { try { if (c != null) c.Close(); } catch (Exception) { } }
             }
         }
