@@ -23,17 +23,17 @@ namespace JalraRio
             void Unadvise(uint dwCookie);
             void SetOptions(FOS fos);
             void GetOptions(out FOS pfos);
-            void SetDefaultFolder(IShellItemRCW psi);
-            void SetFolder(IShellItemRCW psi);
-            void GetFolder(out IShellItemRCW ppsi);
-            void GetCurrentSelection(out IShellItemRCW ppsi);
+            void SetDefaultFolder(IShellItem psi);
+            void SetFolder(IShellItem psi);
+            void GetFolder(out IShellItem ppsi);
+            void GetCurrentSelection(out IShellItem ppsi);
             void SetFileName(string pszName);
             void GetFileName(out IntPtr pszName);
             void SetTitle(string pszTitle);
             void SetOkButtonLabel(string pszText);
             void SetFileNameLabel(string pszLabel);
-            void GetResult(out IShellItemRCW ppsi);
-            void AddPlace(IShellItemRCW psi, int fdap);
+            void GetResult(out IShellItem ppsi);
+            void AddPlace(IShellItem psi, int fdap);
             void SetDefaultExtension(string pszDefaultExtension);
             void Close(int hr);
             void SetClientGuid(ref Guid guid);
@@ -42,13 +42,13 @@ namespace JalraRio
         }
 
         [ComImport, Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        private interface IShellItemRCW
+        private interface IShellItem
         {
             [PreserveSig] int BindToHandler(IntPtr pbc, ref Guid bhid, ref Guid riid, out IntPtr ppv);
-            [PreserveSig] int GetParent(out IShellItemRCW ppsi);
+            [PreserveSig] int GetParent(out IShellItem ppsi);
             [PreserveSig] int GetDisplayName(int sigdnName, out IntPtr ppszName);
             [PreserveSig] int GetAttributes(uint sfgaoMask, out uint psfgaoAttribs);
-            [PreserveSig] int Compare(IShellItemRCW psi, uint hint, out int piOrder);
+            [PreserveSig] int Compare(IShellItem psi, uint hint, out int piOrder);
         }
 
         // Windows 文件打开对话框的 COM 类（CLSID_FileOpenDialog）
@@ -84,7 +84,7 @@ namespace JalraRio
 
             // Any nonzero HRESULT, cancel or error, is returned as null.
             if (dlg.Show(owner) != 0) return null;      // 用户点了取消
-            IShellItemRCW item;
+            IShellItem item;
             dlg.GetResult(out item);
             IntPtr p;
             item.GetDisplayName(SIGDN_FILESYSPATH, out p);
@@ -128,7 +128,7 @@ namespace JalraRio
             }
 
             if (dlg.Show(owner) != 0) return null;
-            IShellItemRCW item;
+            IShellItem item;
             dlg.GetResult(out item);
             IntPtr p;
             item.GetDisplayName(SIGDN_FILESYSPATH, out p);
