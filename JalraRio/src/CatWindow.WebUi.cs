@@ -37,12 +37,7 @@ namespace JalraRio
 
             ui.OnGetConfig = () =>
             {
-                string json = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    json = ser.Serialize(AppEntry.Cfg.ToRoot());
-                }));
-                return json;
+                return Dispatcher.Invoke(() => ser.Serialize(AppEntry.Cfg.ToRoot()));
             };
 
             ui.OnGetAbout = () =>
@@ -61,33 +56,18 @@ namespace JalraRio
 
             ui.OnApply = (Dictionary<string, object> root) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = ApplyConfigRoot(root);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => ApplyConfigRoot(root));
             };
 
             ui.GenDir = Path.Combine(AppEntry.BaseDir, "generated");
             ui.OnGetAppState = () =>
             {
-                string json = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    json = AppStateJson();
-                }));
-                return json;
+                return Dispatcher.Invoke(() => AppStateJson());
             };
 
             ui.OnGetSoundPacks = () =>
             {
-                string json = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    json = GetSoundPacksJson();
-                }));
-                return json;
+                return Dispatcher.Invoke(() => GetSoundPacksJson());
             };
 
             ui.OnGetStats = () =>
@@ -98,42 +78,22 @@ namespace JalraRio
 
             ui.OnSoundPreview = (pack, mouse) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = WebSoundPreview(pack, mouse);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => WebSoundPreview(pack, mouse));
             };
 
             ui.OnWebAction = (type) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = WebActionJson(type);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => WebActionJson(type));
             };
 
             ui.OnSaveImage = (dataUrl, copyOnly, name) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = SaveImageJson(dataUrl, copyOnly, name);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => SaveImageJson(dataUrl, copyOnly, name));
             };
 
             ui.OnKeyBind = (root) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = WebKeyBind(root);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => WebKeyBind(root));
             };
 
             ui.OnAiGenStatus = () =>
@@ -143,42 +103,22 @@ namespace JalraRio
 
             ui.OnAiGenStart = (prompt) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = StartAiGen(prompt);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => StartAiGen(prompt));
             };
 
             ui.OnDiyBg = (dataUrl) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = WebDiyBg(dataUrl);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => WebDiyBg(dataUrl));
             };
 
             ui.OnGetDiy = () =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = DiyJson();
-                }));
-                return result;
+                return Dispatcher.Invoke(() => DiyJson());
             };
 
             ui.OnSaveDiy = (json) =>
             {
-                string result = null;
-                Dispatcher.Invoke(new Action(delegate
-                {
-                    result = WebSaveDiy(json);
-                }));
-                return result;
+                return Dispatcher.Invoke(() => WebSaveDiy(json));
             };
 
             int port = AppEntry.Cfg.GetNext<int>("ui_port", 8765);
