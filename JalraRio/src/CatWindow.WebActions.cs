@@ -99,7 +99,7 @@ namespace JalraRio
                     {
                         var req = (HttpWebRequest)WebRequest.Create(src);
                         req.Method = "GET"; req.Timeout = 6000; req.ReadWriteTimeout = 6000;
-                        req.UserAgent = "JalraRio/1.2.4";
+                        req.UserAgent = "JalraRio/" + AppInfo.Version;
                         using (var resp = (HttpWebResponse)req.GetResponse())
                         using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                         {
@@ -113,8 +113,8 @@ namespace JalraRio
                                 Version lv, cur;
                                 // If both version strings parse, they are compared numerically, so
                                 // "1.10" counts as newer than "1.2.4". If either fails to parse,
-                                // any text other than "1.2.4" counts as an update.
-                                bool has = Version.TryParse("1.2.4", out cur) && Version.TryParse(latest, out lv) ? lv > cur : latest != "1.2.4";
+                                // any text other than AppInfo.Version counts as an update.
+                                bool has = Version.TryParse(AppInfo.Version, out cur) && Version.TryParse(latest, out lv) ? lv > cur : latest != AppInfo.Version;
                                 dict["ok"] = true; dict["latest"] = latest; dict["has_update"] = has;
                                 // The download address is kept in updUrl, and update_now refuses
                                 // to start until a check has filled it.

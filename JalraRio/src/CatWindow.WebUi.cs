@@ -561,7 +561,7 @@ namespace JalraRio
                 string exe = Path.Combine(Path.GetTempPath(), "JalraRioPet_update.exe");
                 var wc = new System.Net.WebClient();
                 wc.Proxy = null;
-                wc.Headers.Add("User-Agent", "JalraRio/1.2.4");
+                wc.Headers.Add("User-Agent", "JalraRio/" + AppInfo.Version);
                 updPercent = 0;
                 wc.DownloadProgressChanged += delegate(object s2, System.Net.DownloadProgressChangedEventArgs e2)
                 { updPercent = e2.ProgressPercentage; };
